@@ -41,8 +41,8 @@ namespace dspvp
         private ushort[] crc_table;
         private int counter;
         private UInt32 ofs;
-        private byte rx_esc_state;
-        private byte rx_state;
+        private rx_esc_s rx_esc_state;
+        private rx_s rx_state;
         private byte[] hdr;
         private byte[] crc;
         private byte[] rx_buff;
@@ -105,8 +105,8 @@ namespace dspvp
 
         private void clean()
         {
-            rx_esc_state = 0;
-            rx_state = 0;
+            rx_esc_state = rx_esc_s.BCSP_ESCSTATE_NOESC;
+            rx_state = rx_s.BCSP_W4_PKT_DELIMITER;
             rx_count = 0;
             ofs = 0;
             timerStart(UARTSP_SHY_TO);
@@ -220,11 +220,11 @@ namespace dspvp
         {
 	        switch (rx_esc_state)
             {
-                case (byte)rx_esc_s.BCSP_ESCSTATE_NOESC:
+                case rx_esc_s.BCSP_ESCSTATE_NOESC:
 		            switch (b)
                     {
 			            case 0xdb:
-				            rx_esc_state = (byte)rx_esc_s.BCSP_ESCSTATE_ESC;
+				            rx_esc_state = rx_esc_s.BCSP_ESCSTATE_ESC;
 				            break;
 			            default:
 				            unslip[ofs++] = b;
@@ -233,31 +233,31 @@ namespace dspvp
 				             * so no check.  Will still catch data errors and will detect a
 				             * change in length on a 0xc0....0xc0 message
 				             */
-				            if (rx_state != (byte)rx_s.BCSP_W4_CRC)
+				            if (rx_state != rx_s.BCSP_W4_CRC)
 					            crc_update(ref message_crc, b);
 				            rx_count--;
 				            break;
 		            }
 	                break;
-	            case (byte)rx_esc_s.BCSP_ESCSTATE_ESC:
+	            case rx_esc_s.BCSP_ESCSTATE_ESC:
 		            switch (b)
                     {
 			            case 0xdc:	/* 0xc0 --> 0xdb,0xdc */
 				            unslip[ofs++] = 0xc0;
-				            if (rx_state != (byte)rx_s.BCSP_W4_CRC)
+				            if (rx_state != rx_s.BCSP_W4_CRC)
 					            crc_update(ref message_crc, 0xc0);
-				            rx_esc_state = (byte)rx_esc_s.BCSP_ESCSTATE_NOESC;
+				            rx_esc_state = rx_esc_s.BCSP_ESCSTATE_NOESC;
 				            rx_count--;
 				            break;
 			            case 0xdd:	/* 0xdb --> 0xdb,0xdd */
 				            unslip[ofs++] = 0xdb;
-				            if (rx_state != (byte)rx_s.BCSP_W4_CRC)
+				            if (rx_state != rx_s.BCSP_W4_CRC)
 					            crc_update(ref message_crc, 0xdb);
-				            rx_esc_state = (byte)rx_esc_s.BCSP_ESCSTATE_NOESC;
+				            rx_esc_state = rx_esc_s.BCSP_ESCSTATE_NOESC;
 				            rx_count--;
 				            break;
 			            default:	// Incorrect poorly stuffed packet - flush and start again
-				            rx_state = (byte)rx_s.BCSP_W4_PKT_START;
+				            rx_state = rx_s.BCSP_W4_PKT_START;
 				            rx_count = 0;
 				            break;
 		            }
@@ -496,7 +496,7 @@ namespace dspvp
                     {
                         if (b == 0xC0)
                         {
-                            rx_state = (byte)rx_s.BCSP_W4_PKT_START;
+                            rx_state = rx_s.BCSP_W4_PKT_START;
                             rx_count = 0;
                         }
                         else
@@ -509,67 +509,67 @@ namespace dspvp
                         }
                     }
                     ofs = 0;
-                    if (rx_state == (byte)rx_s.BCSP_W4_PKT_START)
+                    if (rx_state == rx_s.BCSP_W4_PKT_START)
                     {
                         if (b == 0xC0)
                         {
                             break;
                         }
-                        rx_state = (byte)rx_s.BCSP_W4_BCSP_HDR;
+                        rx_state = rx_s.BCSP_W4_BCSP_HDR;
                         rx_count = 4;
                         unslip = hdr;
-                        rx_esc_state = (byte)rx_esc_s.BCSP_ESCSTATE_NOESC;
+                        rx_esc_state = rx_esc_s.BCSP_ESCSTATE_NOESC;
                         message_crc = 0xffff;
                         continue;
                     }
                     switch (rx_state)
                     {
-                        case (byte)rx_s.BCSP_W4_PKT_DELIMITER:
+                        case rx_s.BCSP_W4_PKT_DELIMITER:
                             if (b == 0xC0)
                             {
-                                rx_state = (byte)rx_s.BCSP_W4_PKT_START;
+                                rx_state = rx_s.BCSP_W4_PKT_START;
                             }
                             break;
-                        case (byte)rx_s.BCSP_W4_BCSP_HDR:
+                        case rx_s.BCSP_W4_BCSP_HDR:
                             if ((byte)~(hdr[0] + hdr[2] + hdr[3]) != (byte)hdr[1])
                             {
-                                rx_state = (byte)rx_s.BCSP_W4_PKT_DELIMITER;
+                                rx_state = rx_s.BCSP_W4_PKT_DELIMITER;
                             }
                             else
                             {
                                 rx_count = getUInt16(hdr, 2);
                                 if (rx_count > rx_buff.Length)
                                 {
-                                    rx_state = (byte)rx_s.BCSP_W4_PKT_DELIMITER;
+                                    rx_state = rx_s.BCSP_W4_PKT_DELIMITER;
                                     rx_count = 0;
                                 }
                                 else if (rx_count == 0)
                                 {
-                                    rx_state = (byte)rx_s.BCSP_W4_CRC;
+                                    rx_state = rx_s.BCSP_W4_CRC;
                                     unslip = crc;
                                     rx_count = 2;
                                 }
                                 else
                                 {
-                                    rx_state = (byte)rx_s.BCSP_W4_DATA;
+                                    rx_state = rx_s.BCSP_W4_DATA;
                                     unslip = rx_buff;
                                 }
                             }
                             break;
-                        case (byte)rx_s.BCSP_W4_DATA:
-                            rx_state = (byte)rx_s.BCSP_W4_CRC;
+                        case rx_s.BCSP_W4_DATA:
+                            rx_state = rx_s.BCSP_W4_CRC;
                             unslip = crc;
                             rx_count = 2;
                             break;
-                        case (byte)rx_s.BCSP_W4_CRC:
+                        case rx_s.BCSP_W4_CRC:
                             if (message_crc != ((crc[0] << 8) | (crc[1])))
                             {
-                                rx_state = (byte)rx_s.BCSP_W4_PKT_DELIMITER;
+                                rx_state = rx_s.BCSP_W4_PKT_DELIMITER;
                             }
                             else
                             {
                                 parent.comDataRdy(hdr[0], rx_buff, (UInt16)getUInt16(hdr, 2));
-                                rx_state = (byte)rx_s.BCSP_W4_PKT_DELIMITER;
+                                rx_state = rx_s.BCSP_W4_PKT_DELIMITER;
                             }
                             break;
                     }
