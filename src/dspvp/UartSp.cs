@@ -78,16 +78,14 @@ namespace dspvp
 
 	    private Boolean send_blanc()
 	    {
-		    byte[] buff = new byte[(2)];
-		    buff[0] = (byte)((0) >> 8); 
-		    buff[1] = (byte)(0);
-		    return spWrite(buff, 0+1);
+		    byte[] buff = new byte[2];
+		    putUInt16(buff, 0, 0);
+		    return spWrite(buff, 1);
 	    }
 	    private Boolean status_req()
 	    {
-		    byte[] buff = new byte[(2)];
-		    buff[0] = (byte)((0) >> 8); 
-		    buff[1] = (byte)(0);
+		    byte[] buff = new byte[2];
+		    putUInt16(buff, 0, 0);
             return uspSend(buff, 2, 0);
 	    }
 
@@ -174,16 +172,16 @@ namespace dspvp
         {
             Int32 cnt = 0;
             Int32 keep = 0;
-            byte[] msg = new byte[(UARTSP_TX_BUFF_SIZE)];
-            byte[] hdr = new byte[(4)];
+            byte[] msg = new byte[UARTSP_TX_BUFF_SIZE];
+            byte[] hdr = new byte[4];
             UInt16 chksum = 0xffff;
             keep += slip_msgdelim(msg, keep);
-	        hdr[0] = (byte)code;
+	        hdr[0] = code;
 	        putUInt16(hdr, 2, size);
 	        hdr[1] = (byte)~(hdr[0] + hdr[2] + hdr[3]);
 	        for (cnt = 0; cnt < 4; cnt++) {
-		        keep += slip_one_byte(msg, (byte)hdr[cnt], keep);
-		        crc_update(ref chksum, (byte)hdr[cnt]);
+		        keep += slip_one_byte(msg, hdr[cnt], keep);
+		        crc_update(ref chksum, hdr[cnt]);
 	        }
 	        for (cnt = 0; cnt < size; cnt++) {
 		        keep += slip_one_byte(msg, data[cnt], keep);
@@ -373,7 +371,7 @@ namespace dspvp
             foreach (String str in v1)
             {
                 t = "(" + str + ")";
-                if (((v2.Contains("Silicon Labs"))) && (v2.Contains(t)))
+                if (v2.Contains("Silicon Labs") && v2.Contains(t))
                 {
                     return str; /*PortName*/
                 }
@@ -531,7 +529,7 @@ namespace dspvp
                             }
                             break;
                         case rx_s.BCSP_W4_BCSP_HDR:
-                            if ((byte)~(hdr[0] + hdr[2] + hdr[3]) != (byte)hdr[1])
+                            if ((byte)~(hdr[0] + hdr[2] + hdr[3]) != hdr[1])
                             {
                                 rx_state = rx_s.BCSP_W4_PKT_DELIMITER;
                             }
@@ -568,7 +566,7 @@ namespace dspvp
                             }
                             else
                             {
-                                parent.comDataRdy(hdr[0], rx_buff, (UInt16)getUInt16(hdr, 2));
+                                parent.comDataRdy(hdr[0], rx_buff, getUInt16(hdr, 2));
                                 rx_state = rx_s.BCSP_W4_PKT_DELIMITER;
                             }
                             break;
