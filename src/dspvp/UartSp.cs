@@ -263,11 +263,11 @@ namespace dspvp
 	        }
         }
 
-        protected Microsoft.Win32.RegistryKey openSubKey(String s)
+        protected RegistryKey openSubKey(String s)
         {
             try
             {
-                 return Microsoft.Win32.Registry.LocalMachine.OpenSubKey(s);
+                 return Registry.LocalMachine.OpenSubKey(s);
             }
             catch (Exception)
             {
@@ -275,7 +275,7 @@ namespace dspvp
             }
         }
 
-        protected String[] getSubKeyNames(Microsoft.Win32.RegistryKey key)
+        protected String[] getSubKeyNames(RegistryKey key)
         {
             try
             {
@@ -287,7 +287,7 @@ namespace dspvp
             }
         }
 
-        protected String[] getValueNames(Microsoft.Win32.RegistryKey key)
+        protected String[] getValueNames(RegistryKey key)
         {
             try
             {
@@ -299,7 +299,7 @@ namespace dspvp
             }
         }
 
-        protected String getValue(Microsoft.Win32.RegistryKey key, String s)
+        protected String getValue(RegistryKey key, String s)
         {
             try
             {
@@ -383,7 +383,7 @@ namespace dspvp
         {
             string str;
             string[] names;
-            Microsoft.Win32.RegistryKey key;
+            RegistryKey key;
 
             names = getPortNames();
             key = openSubKey(@"SYSTEM\CurrentControlSet\Enum\USB\Vid_10c4&Pid_ea60\0001");
@@ -403,7 +403,7 @@ namespace dspvp
 
         protected String devicePortAlt()
         {
-            Microsoft.Win32.RegistryKey key;
+            RegistryKey key;
             string[] names;
             string str;
 
