@@ -76,7 +76,7 @@ namespace dspvp
             portClose();
         }
 
-	    private Boolean send_blanc()
+	    private Boolean send_blank()
 	    {
 		    byte[] buff = new byte[2];
 		    putUInt16(buff, 0, 0);
@@ -457,7 +457,7 @@ namespace dspvp
                 }
                 else
                 {
-                    send_blanc();
+                    send_blank();
                 }
             }
             else
