@@ -560,7 +560,7 @@ namespace dspvp
                             rx_count = 2;
                             break;
                         case rx_s.BCSP_W4_CRC:
-                            if (message_crc != ((crc[0] << 8) | (crc[1])))
+                            if (message_crc != getUInt16(crc, 0))
                             {
                                 rx_state = rx_s.BCSP_W4_PKT_DELIMITER;
                             }
